@@ -275,7 +275,7 @@ namespace Cydemex.TalroZa.Server.Acl
 
             StringBuilder s = new StringBuilder();
             
-            if (Typ == CydemexNyckelBegreppsTyp.Likhetsvillkor)
+            if (Typ == CydemexNyckelBegreppsTyp.Lista)
             {
                 if (ListVarde.Count == 1)
                 {

@@ -558,7 +558,7 @@ namespace Cydemex.TalroZa.Server.Acl
 
 		/// <summary>
 		/// Emits one condition for a key concept. RefKolumn is used unless it is blank after
-		/// trimming, in which case RefKlartext is used. Specifik compares only against Min, and
+		/// trimming, in which case RefKlartext is used. Lista compares only against Min, and
 		/// every other type uses BETWEEN Min AND Max.
 		/// </summary>
 		private void AppendDetailsQuery(System.Text.StringBuilder sql, NyckelBegrepp item, Intervall value)
@@ -570,7 +570,7 @@ namespace Cydemex.TalroZa.Server.Acl
 
 				switch (item.Typ)
 				{
-					case CydemexNyckelBegreppsTyp.Specifik:
+					case CydemexNyckelBegreppsTyp.Lista:
 						sql.AppendFormat("{0} = {1}", refColumn, item.FormatValue(value.Min, item));
 						break;
 

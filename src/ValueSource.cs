@@ -1,6 +1,15 @@
 using System;
 
 /// <summary>
+/// Whether a ReferenceValue still holds a query to run or a finished value.
+/// </summary>
+enum ReferenceValueType
+{
+    Query,
+    Field
+}
+
+/// <summary>
 /// A key value either as a SQL query that still has to run (Query) or as a finished value (Field).
 /// </summary>
 abstract class ReferenceValue
