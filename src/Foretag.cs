@@ -260,7 +260,11 @@ namespace Cydemex.TalroZa.Server.Acl
                 {
                     query.Append("SELECT ARBETSTIDART FROM VY_COMBO_ARBTIDART WHERE ARBTIDART_TXT = ");
                 }                    
-                // For a BA_COMBO field other than the three named here, the query is empty and
+                else if (displayField.Equals("UTBETALNINGSINTENSITET"))
+                {
+                    query.Append("SELECT UTBETALNINGSINTENSITET FROM VY_COMBO_UTBETINTENS WHERE UTBETINTENS_TXT = ");
+                }
+                // For a BA_COMBO field other than the four named here, the query is empty and
                 // only the quoted value is left as the command text.
                 return new SqlReferenceValue(query.ToString() + "'" + value.Replace("'", "''") + "'");
             }
@@ -321,7 +325,8 @@ namespace Cydemex.TalroZa.Server.Acl
 
         private string GetRegnrTypFromCommand(string command)
         {
-            return Utils.ExecuteScalar(Main, command).ToString();
+            object result = Utils.ExecuteScalar(Main, command);
+            return result == null ? null : result.ToString();
         }
 
         /// <summary>
@@ -378,9 +383,13 @@ namespace Cydemex.TalroZa.Server.Acl
                 var result = _referensVarde[key] as ReferenceValue;
                 if (result is SqlReferenceValue)
                 {
-                    // This throws a NullReferenceException if the query returns no row, because
-                    // ToString is called on null.
+                    // A query that returns no row, such as a code given in place of its text,
+                    // leaves the value as it is.
                     _referensVarde[key] = GetRegnrTypFromCommand(result.Value);
+                    if (_referensVarde[key] == null)
+                    {
+                        _referensVarde.Remove(key);
+                    }
                 }
                 else
                 {

@@ -396,6 +396,7 @@ namespace Cydemex.TalroZa.Server.Acl
             sql.AppendFormat("AG.LOP_NR_PERSONPROFIL=PP.LOP_NR_PERSONPROFIL {0}", Environment.NewLine);
             sql.AppendFormat("AND FAG.FTG_NR=@ftgNr AND FAG.LOP_NR_ANV=@lopNrAnv");
 
+            List<int> lstAnvGrp = new List<int>();
             using(IDbCommand cmd = GetNewCommand(main, sql.ToString()))
             {
                 cmd.Parameters.Add(new SqlParameter("ftgNr", ftgNr));
@@ -404,9 +405,15 @@ namespace Cydemex.TalroZa.Server.Acl
                 {
                     while(dr.Read())
                     {
-                        DropAPViews(main, ftgNr, lopNrAnv, Convert.ToInt32(dr["LOP_NR_ANVGRP"]));
+                        lstAnvGrp.Add(Convert.ToInt32(dr["LOP_NR_ANVGRP"]));
                     }
                 }
+            }
+            // The views are dropped after the reader is closed, because DeleteView runs its own
+            // command on the same connection.
+            foreach (int lopNrAnvGrp in lstAnvGrp)
+            {
+                DropAPViews(main, ftgNr, lopNrAnv, lopNrAnvGrp);
             }
 
 
@@ -494,6 +501,7 @@ namespace Cydemex.TalroZa.Server.Acl
             LoadKatArbTidUtbTab(main, out dictKategoriVarden, "VY_COMBO_KATEGORI", "KATEGORI", "KATEGORI_TXT");
             LoadKatArbTidUtbTab(main, out dictArbtidartVarden, "VY_COMBO_ARBTIDART", "ARBETSTIDART", "ARBTIDART_TXT");
             LoadKatArbTidUtbTab(main, out dictAnstformVarden, "VY_COMBO_ANSTFORM", "ANSTALLNINGSFORM", "ANSTFORM_TXT");
+            LoadKatArbTidUtbTab(main, out dictUtbetintensVarden, "VY_COMBO_UTBETINTENS", "UTBETALNINGSINTENSITET", "UTBETINTENS_TXT");
 
         }
 

@@ -190,8 +190,6 @@ namespace Cydemex.TalroZa.Server.Acl.Facade
         private int GetViewinformation(ViewInformationList viewInformationList)
         {
             int cnt = 0;
-            // This throws if loading returned early on an empty filter list, because the company
-            // list is then still null.
             foreach (Foretag ftg in this.Foretag)
             {
                 cnt += ftg.GetViewinformation(viewInformationList);
@@ -212,6 +210,9 @@ namespace Cydemex.TalroZa.Server.Acl.Facade
         /// <param name="filterAnv">Lista med LOP_NR_ANV att filtrera på eller null. Om denna parameter sätts måste även parametern för företag anges.</param>
         private void LoadFtgAnv(List<int> filterFtg, List<int> filterAnv)
         {
+            // A fresh list is created before the query, so a failure part way through leaves a
+            // partly filled list behind.
+            _forataglist = new List<Foretag>();
             //Tomma filterlistor ger ingen inläsning alls.
             if (filterAnv != null && filterAnv.Count == 0)
             {
@@ -224,9 +225,6 @@ namespace Cydemex.TalroZa.Server.Acl.Facade
             }
 
             OnInfo("Läser in företag.");
-            // A fresh list is created before the query, so a failure part way through leaves a
-            // partly filled list behind.
-            _forataglist = new List<Foretag>();
             //Första loopen gör enbart medlemmarna för Foretag klar.
             StringBuilder sb = new StringBuilder();
             try
