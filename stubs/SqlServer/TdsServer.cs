@@ -98,11 +98,9 @@ namespace SqlServerStandIn
                     }
                 }
             }
-            catch (IOException)
+            catch (Exception)
             {
-            }
-            catch (ObjectDisposedException)
-            {
+                // A closed socket, or a request the stand-in cannot read: the connection ends.
             }
         }
 
@@ -291,19 +289,7 @@ namespace SqlServerStandIn
             }
             if (error != null)
             {
-                byte[] text = Encoding.Unicode.GetBytes(error);
-                byte[] server = Encoding.Unicode.GetBytes("standin");
-                w.Byte(0xAA);
-                w.UShort(4 + 1 + 1 + 2 + text.Length + 1 + server.Length + 1 + 4);
-                w.Int(50000);
-                w.Byte(1);
-                w.Byte(16);
-                w.UShort(text.Length / 2);
-                w.Bytes(text);
-                w.Byte((byte)(server.Length / 2));
-                w.Bytes(server);
-                w.Byte(0);
-                w.Int(1);
+                w.Error(error);
             }
             failed = error != null;
             if (doneToken == 0xFD)
@@ -323,20 +309,29 @@ namespace SqlServerStandIn
             int request = message[pos] | (message[pos + 1] << 8);
             TokenWriter w = new TokenWriter();
             byte[] descriptor = BitConverter.GetBytes((long)1);
-            if (request == 5)
+            try
             {
-                session.Begin();
-                w.EnvChangeBytes(8, descriptor, new byte[0]);
+                if (request == 5)
+                {
+                    session.Begin();
+                    w.EnvChangeBytes(8, descriptor, new byte[0]);
+                }
+                else if (request == 7)
+                {
+                    session.Commit();
+                    w.EnvChangeBytes(9, new byte[0], descriptor);
+                }
+                else if (request == 8)
+                {
+                    session.Rollback();
+                    w.EnvChangeBytes(10, new byte[0], descriptor);
+                }
             }
-            else if (request == 7)
+            catch (Exception e)
             {
-                session.Commit();
-                w.EnvChangeBytes(9, new byte[0], descriptor);
-            }
-            else if (request == 8)
-            {
-                session.Rollback();
-                w.EnvChangeBytes(10, new byte[0], descriptor);
+                w.Error(e.Message);
+                w.Bytes(Done(0xFD, 0x0002, 0, 0));
+                return w.ToArray();
             }
             w.Bytes(Done(0xFD, 0, 0, 0));
             return w.ToArray();
@@ -517,6 +512,23 @@ namespace SqlServerStandIn
             public void UShort(int v) { ms.WriteByte((byte)v); ms.WriteByte((byte)(v >> 8)); }
             public void Int(int v) { Bytes(BitConverter.GetBytes(v)); }
             public byte[] ToArray() { return ms.ToArray(); }
+
+            public void Error(string message)
+            {
+                byte[] text = Encoding.Unicode.GetBytes(message);
+                byte[] server = Encoding.Unicode.GetBytes("standin");
+                Byte(0xAA);
+                UShort(4 + 1 + 1 + 2 + text.Length + 1 + server.Length + 1 + 4);
+                Int(50000);
+                Byte(1);
+                Byte(16);
+                UShort(text.Length / 2);
+                Bytes(text);
+                Byte((byte)(server.Length / 2));
+                Bytes(server);
+                Byte(0);
+                Int(1);
+            }
 
             public void EnvChange(byte type, string newValue, string oldValue)
             {
