@@ -332,7 +332,7 @@ namespace SqlServerStandIn
             {
                 xtype = "IF";
                 int close = Match(t, j);
-                parameters = string.Join(",", t.Skip(j).Take(close - j).Where((x, n) => x.Kind == TokenKind.Variable).Select(x => VariableName(x.Text)));
+                parameters = string.Join(",", t.Skip(j).Take(close - j).Where(x => x.Kind == TokenKind.Variable).Select(x => VariableName(x.Text)));
                 int open = t.FindIndex(close, x => x.IsWord("RETURN")) + 1;
                 body = b.Source.Substring(t[open + 1].Start, t[Match(t, open)].Start - t[open + 1].Start);
             }
