@@ -42,7 +42,7 @@ namespace SqlServerStandIn
             "SELECT", "INSERT", "UPDATE", "DELETE", "SET", "DECLARE", "IF", "BEGIN", "END", "ELSE",
             "EXEC", "EXECUTE", "CREATE", "DROP", "PRINT"
         };
-        private static readonly HashSet<string> Schemas = new HashSet<string> { "ALWAR", "DBO" };
+        private static readonly HashSet<string> Schemas = new HashSet<string> { "ALWAR" };
 
         private readonly SqliteConnection connection;
 
