@@ -163,7 +163,8 @@ namespace Cydemex.TalroZa.Server.Acl
             ForetagsAnvandare anvForetag = this.Anvandare.Find(delegate(ForetagsAnvandare suspect) { return suspect.LopNrAnv == lopnrAnv; });
             if (anvForetag != null)
             {
-                cnt += anvForetag.GetViewInformationForProfileGroup(viewInformationList, lopnrAnvGrp);
+                // Group 0 gives all the user's views: the wide view and one for each group.
+                cnt += lopnrAnvGrp == 0 ? anvForetag.GetViewInformation(viewInformationList) : anvForetag.GetViewInformationForProfileGroup(viewInformationList, lopnrAnvGrp);
             }
 
             return cnt;

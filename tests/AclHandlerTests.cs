@@ -115,6 +115,19 @@ namespace Cydemex.TalroZa.Server.Acl.Tests
             vyer.Add(new ViewInformation("VY_F_1A_10AP_31", false));
             Assert.Throws<SqlException>(() => handler.PerformAclViewAction(vyer, false, false));
             Assert.Contains("VY_F_1A_10AP_31", Utils.GetViewNames(Provider));
+
+            // In the caller's transaction the drop restores the legacy view, and its rollback undoes that.
+            Kor("CREATE VIEW VY_F_1A_10AP_31_LEGACY (P_ID, X) AS SELECT P_ID, 1 FROM BA_FTG_PERS WHERE P_ID = 103");
+            using (SqlTransaction transaction = Connection.BeginTransaction())
+            {
+                IDbConnectionStateProvider provider = new DbConnectionStateProvider(new DbConnectionStateholder(Connection, transaction));
+                new ACLHandler(provider).PerformAclViewAction(vyer, false, false);
+                Assert.DoesNotContain("VY_F_1A_10AP_31_LEGACY", Utils.GetViewNames(provider));
+                transaction.Rollback();
+            }
+            Assert.Contains("VY_F_1A_10AP_31_LEGACY", Utils.GetViewNames(Provider));
+            // The ACL view again, over the empty ACL table, not the legacy view's person 103.
+            Assert.Equal("", Rader("SELECT P_ID, X FROM VY_F_1A_10AP_31"));
         }
 
         [Fact]

@@ -102,6 +102,10 @@ namespace Cydemex.TalroZa.Server.Acl.Tests
 
             Assert.Equal("VY_F_1A_10AP_31", Assert.Single(vyer).Name);
             Assert.Equal("100:2,101:2", Personer(vyer[0]));
+            // Group 0 gives all the user's views.
+            vyer = generator.GetDatabaseView(Provider, 1, 10, 0);
+            Assert.Equal(new[] { "VY_F_1A_10", "VY_F_1A_10AP_30", "VY_F_1A_10AP_31" }, vyer.Select(v => v.Name));
+            Assert.Equal("100:2,101:2,103:1", Personer(vyer[0]));
             Assert.Empty(generator.GetDatabaseView(Connection, null, 9, 10, 31));
             Assert.Empty(generator.GetDatabaseView(Connection, null, 1, 99, 31));
             Assert.Empty(generator.GetDatabaseView(Connection, null, 1, 10, 99));

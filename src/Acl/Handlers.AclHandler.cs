@@ -445,24 +445,28 @@ namespace Cydemex.TalroZa.Server.Acl.Acl
             }
 
             // The drop and the rename back run together, so the original name is either restored
-            // or the view is left unchanged.
-            using (IDbTransaction newTransaction = _con.BeginTransaction())
+            // or the view is left unchanged. When no transaction is supplied, use a local transaction.
+            using (IDbTransaction newTransaction = _transaction == null ? _con.BeginTransaction() : null)
             {
+                IDbTransaction transaction = newTransaction ?? _transaction;
 
                 // The ACL view must be dropped first, because the legacy view cannot take back a
                 // name that is still in use.
                 string dropcommand = string.Format("DROP VIEW {0}", view.Name);
 
-                AclDbHelper.ExecuteSql(dropcommand, GetConnectionStateHolder(newTransaction));
+                AclDbHelper.ExecuteSql(dropcommand, GetConnectionStateHolder(transaction));
 
                 dropcommand = "exec sp_rename @OLDNAME,@NEWNAME";
                 SqlParameter[] renameParameters = new SqlParameter[]{
                     AclDbHelper.CreateParameter("@OLDNAME", SqlDbType.NVarChar, view.LegacyName),
                     AclDbHelper.CreateParameter("@NEWNAME", SqlDbType.NVarChar, view.Name) };
 
-                AclDbHelper.ExecuteSql(dropcommand, GetConnectionStateHolder(newTransaction), renameParameters);
+                AclDbHelper.ExecuteSql(dropcommand, GetConnectionStateHolder(transaction), renameParameters);
 
-                newTransaction.Commit();
+                if (newTransaction != null)
+                {
+                    newTransaction.Commit();
+                }
             }
         }
 

@@ -1,7 +1,8 @@
 // Stand-in for Microsoft SQL Server (see TdsServer.cs): one SQLite connection per TDS connection.
 // It runs T-SQL batches by splitting them into statements and rewriting only the T-SQL forms that
-// the library and sql/schema.sql send (see ../shared/STANDIN.md); everything else goes to SQLite
-// as it is. Views, inline table-valued functions and procedures are kept in the table __OBJEKT.
+// the library and sql/schema.sql send (see the README's section "SQL Server stand-in"); everything
+// else goes to SQLite as it is. Views, inline table-valued functions and procedures are kept in
+// the table __OBJEKT.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
