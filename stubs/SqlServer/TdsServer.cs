@@ -287,16 +287,16 @@ namespace SqlServerStandIn
                     w.Bytes(Done(doneToken, 0x0011, 0xC3, result.Count));
                 }
             }
-            if (error != null)
+            failed = error != null;
+            if (failed)
             {
                 w.Error(error);
             }
-            failed = error != null;
             if (doneToken == 0xFD)
             {
-                w.Bytes(Done(0xFD, error != null ? 0x0002 : 0, 0, 0));
+                w.Bytes(Done(0xFD, failed ? 0x0002 : 0, 0, 0));
             }
-            else if (error != null)
+            else if (failed)
             {
                 w.Bytes(Done(0xFF, 0x0002, 0, 0));
             }
@@ -309,6 +309,7 @@ namespace SqlServerStandIn
             int request = message[pos] | (message[pos + 1] << 8);
             TokenWriter w = new TokenWriter();
             byte[] descriptor = BitConverter.GetBytes((long)1);
+            int status = 0;
             try
             {
                 if (request == 5)
@@ -330,10 +331,9 @@ namespace SqlServerStandIn
             catch (Exception e)
             {
                 w.Error(e.Message);
-                w.Bytes(Done(0xFD, 0x0002, 0, 0));
-                return w.ToArray();
+                status = 0x0002;
             }
-            w.Bytes(Done(0xFD, 0, 0, 0));
+            w.Bytes(Done(0xFD, status, 0, 0));
             return w.ToArray();
         }
 
