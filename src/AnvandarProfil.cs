@@ -109,8 +109,7 @@ namespace Cydemex.TalroZa.Server.Acl
                         _PersProfil.LopNrPersonProfil = reader.GetInt32(reader.GetOrdinal("LOP_NR_PERSONPROFIL"));
                         _PersProfil.Behorighet  = Utils.IntToCydemexBehorighet(reader.GetInt32(reader.GetOrdinal("BEHORIGHET")));
                         _PersProfil.Typ = Convert.ToChar(reader["TYP"]);
-                        // Always set to true on load, regardless of the SKAPA_VY column.
-                        _PersProfil.SkapaVy = true;
+                        _PersProfil.SkapaVy = Convert.ToString(reader["SKAPA_VY"]) == "J";
                     }
 
                     // Called after the reader is disposed, so the connection has no open reader

@@ -312,9 +312,9 @@ namespace Cydemex.TalroZa.Server.Acl
                     cmd.Parameters.Add(new SqlParameter("@Varde", value));
                     cmd.Parameters.Add(new SqlParameter("@Tabellnamn", refTable));
                     cmd.Parameters.Add(new SqlParameter("@Kolumnnamn", regNrCol));
-                    // ExecuteScalar returns null when no row matches, and Convert.ToInt32(null)
-                    // gives 0, not -1.
-                    return Convert.ToInt32(cmd.ExecuteScalar());
+                    // ExecuteScalar returns null when no row matches, which gives -1.
+                    object result = cmd.ExecuteScalar();
+                    return result == null ? -1 : Convert.ToInt32(result);
                 }
             }
             catch (Exception exp)

@@ -209,7 +209,10 @@ namespace Cydemex.TalroZa.Server.Acl
                 }
                 else
                 {
-                    val = "'" + (value == null ? value : value.Replace("'", "''")) + "'";
+                    // Data type '0' is quoted once, at the end.
+                    val = value == null ? value : value.Replace("'", "''");
+                    if (nb.DataTyp != '0')
+                        val = "'" + val + "'";
                 }
             }
             else

@@ -1074,7 +1074,8 @@ namespace Cydemex.TalroZa.Server.Acl
 				}
 				catch (Exception ex)
 				{
-					string message = ex.Message;
+					this.AnvandarProfil.Anvandare.Foretag.Main.ForwardOnError("Fel vid inläsning av nycklar.", ex);
+					throw ex;
 				}
 			}
 			}

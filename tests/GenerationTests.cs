@@ -46,6 +46,8 @@ namespace Cydemex.TalroZa.Server.Acl.Tests
         [Fact]
         public void EachViewSelectsThePersonsItsProfilesAllow()
         {
+            // A cost centre code that the register has no text for is compared as it is.
+            Kor("INSERT INTO BA_PERSONPROFIL_DETALJER VALUES (22, 42, 53, 'K3')");
             Dictionary<string, ViewInformation> vyer = NyGenerator().GetDatabaseView(Connection, null, null, null).ToDictionary(v => v.Name);
             Dictionary<string, string> forvantat = new Dictionary<string, string>
             {
@@ -54,7 +56,7 @@ namespace Cydemex.TalroZa.Server.Acl.Tests
                 { "VY_F_1A_10AP_31", "100:2,101:2" },
                 { "VY_F_1A_10", "100:2,101:2,103:1" },
                 // Ingen on a register look-up and a plain reference table; Detaljerad rows of Las and Skriv.
-                { "VY_F_1A_11AP_32", "100:0" },
+                { "VY_F_1A_11AP_32", "100:0,102:0" },
                 { "VY_F_1A_11AP_33", "102:1,103:2" },
                 { "VY_F_1A_11", "100:0,102:1,103:2" },
                 // Enskild: only the user's own person; free BA_FTG_PERS values.

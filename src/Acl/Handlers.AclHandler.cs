@@ -154,7 +154,7 @@ namespace Cydemex.TalroZa.Server.Acl.Acl
 
             // The function name is used both in the existence check and in DROP, so a rerun
             // replaces the existing function.
-            dropsql = string.Format("IF OBJECT_ID('{0}') IS NOT NULL DROP FUNCTION {0}", funcname);
+            dropsql = string.Format("IF OBJECT_ID('[ALWAR].[{0}]') IS NOT NULL DROP FUNCTION [ALWAR].[{0}]", funcname);
 
             //Create "Function"
             
@@ -206,8 +206,7 @@ namespace Cydemex.TalroZa.Server.Acl.Acl
         }
 
         /// <summary>
-        /// Failures while dropping or creating fniGetAcl are swallowed. Failures on fniGetAclWide
-        /// propagate to the caller.
+        /// Failures while dropping or creating either function propagate to the caller.
         /// </summary>
         private void CreateAclFunctions()
         {
@@ -215,15 +214,15 @@ namespace Cydemex.TalroZa.Server.Acl.Acl
             string createsql;
             DbConnectionStateholder dbStateHolder = GetConnectionStateHolder();
 
-            // Errors when dropping and creating the first function are ignored
             try
             {
                 CreateAclFunctionSql("fniGetAcl", false, out dropsql, out createsql);
                 AclDbHelper.ExecuteSql(dropsql, dbStateHolder);
                 AclDbHelper.ExecuteSql(createsql, dbStateHolder);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                throw ex;
             }
             // Then create the "wide" version which checks for best permissions
             // This funcktion is "wider".

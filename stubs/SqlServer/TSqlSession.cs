@@ -503,6 +503,12 @@ namespace SqlServerStandIn
                     }
                     else if (x.IsWord("OBJECT_ID"))
                     {
+                        // A literal name may carry the schema and brackets: '[ALWAR].[fniGetAcl]'.
+                        if (args[0][1] - args[0][0] == 1 && t[args[0][0]].Kind == TokenKind.String)
+                        {
+                            int n = 0;
+                            first = Quote(ReadName(Tokenize(t[args[0][0]].Value), ref n));
+                        }
                         text = "(SELECT ID FROM SYSOBJECTS WHERE NAME = " + first + " COLLATE NOCASE)";
                     }
                     else
