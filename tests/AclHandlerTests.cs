@@ -8,7 +8,7 @@ using Xunit;
 namespace Cydemex.TalroZa.Server.Acl.Tests
 {
     /// <summary>
-    /// J5–J8: the ACL functions, creating and dropping the ACL views, and the after-actions.
+    /// The ACL functions, creating and dropping the ACL views, and the after-actions.
     /// </summary>
     public class AclHandlerTests : TestDatabas
     {

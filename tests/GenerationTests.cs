@@ -6,7 +6,7 @@ using Xunit;
 namespace Cydemex.TalroZa.Server.Acl.Tests
 {
     /// <summary>
-    /// J1–J4: view definitions from the administration screen and the test menu.
+    /// View definitions from the administration screen and the test menu.
     /// </summary>
     public class GenerationTests : TestDatabas
     {

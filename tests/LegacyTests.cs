@@ -6,7 +6,7 @@ using Xunit;
 namespace Cydemex.TalroZa.Server.Acl.Tests
 {
     /// <summary>
-    /// J9–J11: legacy views, view housekeeping and the dirty-view bookkeeping.
+    /// Legacy views, view housekeeping and the dirty-view bookkeeping.
     /// </summary>
     public class LegacyTests : TestDatabas
     {
