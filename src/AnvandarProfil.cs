@@ -4,8 +4,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Resources;
 
-using Cydemex.TalroZa.Server.Acl.BaseClasses;
-
 namespace Cydemex.TalroZa.Server.Acl
 {
     /// <summary>
@@ -94,7 +92,7 @@ namespace Cydemex.TalroZa.Server.Acl
                 sqlcommand.AppendFormat("FROM BA_PERSONPROFIL{0}", Environment.NewLine);
                 sqlcommand.AppendFormat("WHERE LOP_NR_PERSONPROFIL = @LopNrPersonProfil");
 
-                using (IDbCommand command = Utils.GetNewCommand((IDbConnectionStateProvider)_Anvandare.Foretag.Main, sqlcommand.ToString()))
+                using (IDbCommand command = Utils.GetNewCommand(_Anvandare.Foretag.Main, sqlcommand.ToString()))
                 {
                     command.Parameters.Add(new SqlParameter("@LopNrPersonProfil", _LopNrPersonProfil));
 
@@ -119,7 +117,7 @@ namespace Cydemex.TalroZa.Server.Acl
             }
             catch (Exception ex)
             {
-                ((IMessageRelay)_Anvandare.Foretag.Main).ForwardOnError("Fel vid inläsning av personprofil.", ex);
+                _Anvandare.Foretag.Main.ForwardOnError("Fel vid inläsning av personprofil.", ex);
                 // The error is reported through the main object before it is rethrown to the
                 // caller.
                 throw ex;
