@@ -302,7 +302,7 @@ namespace Cydemex.TalroZa.Server.Acl
 			{
 				bool skipBasePersProfil = anv.EndastEntre && !isAP;
 
-				if (anv.PersonProfil.Typ == 'S' && anv.PersonProfil.LopNrPersonProfil == 1)
+				if (anv.PersonProfil.HasFullBehorighet)
 				{
 					// Om vi är systemanvändare OCH har profil 1 betyder detta att
 					// vi har full behörighet.
@@ -338,8 +338,7 @@ namespace Cydemex.TalroZa.Server.Acl
 			// Om vi använder enskild behörighet lägger vi in P_ID, annars VY.P_ID
 			if (isAP && IsEnskildAnvandare)
 			{
-				int pId_tmp = AnvandarProfil.Anvandare.Pid;
-				viewstpid = pId_tmp.ToString();
+				viewstpid = AnvandarProfil.Anvandare.Pid.ToString();
 			}
 			else
 			{
@@ -551,9 +550,7 @@ namespace Cydemex.TalroZa.Server.Acl
 
 		private List<LonkansligtDetaljer> SelectByBehorighet(CydemexBehorighetsTyp selectBehorighet)
 		{
-			CydemexBehorighetsTyp behorighet = selectBehorighet;
-
-			return this.Detaljer.FindAll(delegate(LonkansligtDetaljer item) { return item.Behorighet == behorighet; });
+			return this.Detaljer.FindAll(delegate(LonkansligtDetaljer item) { return item.Behorighet == selectBehorighet; });
 		}
 
 		/// <summary>
