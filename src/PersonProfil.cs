@@ -279,7 +279,7 @@ namespace Cydemex.TalroZa.Server.Acl
 				 (HasBothNormalAndEnskildBehorighet) ||
 				 (IsSystemAnvandare)) &&
 				(!(HasBothNormalAndEnskildBehorighet && isAP)) &&
-				(!CheckEmptybaNycldBegrepLopNr(isAP));
+				(!CheckEmptyNyckelBegrepp(isAP));
 
 			bool lLogWarn = true;
 
@@ -422,7 +422,7 @@ namespace Cydemex.TalroZa.Server.Acl
 					// Any empty key concept among the counted profiles makes the whole user fall
 					// back to the P_ID = -1 simple view. The warning is skipped for enskild and
 					// system profiles.
-					if (CheckEmptybaNycldBegrepLopNr(isAP))
+					if (CheckEmptyNyckelBegrepp(isAP))
 					{
 						// Tomma nyckelbegrepp för normalbehörigheter?
 						if (!IsEnskildAnvandare && !IsSystemAnvandare)
@@ -606,13 +606,13 @@ namespace Cydemex.TalroZa.Server.Acl
 					sql.Append("(");
 					for (int j = 0; j < this.Nyckel.NyckelBegrepp.Count; j++)
 					{
-						NyckelBegrepp name = this.Nyckel.NyckelBegrepp[j];
+						NyckelBegrepp nb = this.Nyckel.NyckelBegrepp[j];
 						// Kolumner is indexed by the same position j as NyckelBegrepp, so range j
 						// applies to key concept j. PersonDetailsQueryInitializer always stores 10
 						// ranges per row, in column order 1 to 10.
 						Intervall value = list[i].Kolumner[j];
 
-						AppendDetailsQuery(sql, name, value);
+						AppendDetailsQuery(sql, nb, value);
 
 						sql.Append(" AND ");
 					}
@@ -627,9 +627,9 @@ namespace Cydemex.TalroZa.Server.Acl
 			else
 			{
 				sql.Append("(");
-				foreach (NyckelBegrepp mNyckelBrg in this.Nyckel.NyckelBegrepp)
+				foreach (NyckelBegrepp nb in this.Nyckel.NyckelBegrepp)
 				{
-					sql.Append(mNyckelBrg.ToString());
+					sql.Append(nb.ToString());
 					sql.Append(" AND ");
 				}
 				sql.Remove(sql.Length - " AND ".Length, " AND ".Length);
@@ -698,30 +698,30 @@ namespace Cydemex.TalroZa.Server.Acl
         /// when the user has a normal profile but no counted key concepts at all. A single system
         /// profile always gives false.
         /// </summary>
-        bool CheckEmptybaNycldBegrepLopNr(bool isAP)
+        bool CheckEmptyNyckelBegrepp(bool isAP)
 		{
 			List<NyckelBegrepp> lList = new List<NyckelBegrepp>();
-			List<AnvandarProfil> lAnvandarProfilese = new List<AnvandarProfil>();
+			List<AnvandarProfil> lAnvandarProfiler = new List<AnvandarProfil>();
 
 			if (isAP)
 			{
-				lAnvandarProfilese.Add(AnvandarProfil);
+				lAnvandarProfiler.Add(AnvandarProfil);
 			}
 			else
 			{
-				lAnvandarProfilese = AnvandarProfil.Anvandare.AnvandarProfiler;
+				lAnvandarProfiler = AnvandarProfil.Anvandare.AnvandarProfiler;
 			}
 
-			if (lAnvandarProfilese.Count == 1)
+			if (lAnvandarProfiler.Count == 1)
 			{
-				if (lAnvandarProfilese[0].PersonProfil.IsSystemAnvandare)
+				if (lAnvandarProfiler[0].PersonProfil.IsSystemAnvandare)
 				{
 					return false;
 				}
 			}
 
 			// Alla nyckelbegrepp som icke är från enskild eller systemanvändare.
-			foreach (AnvandarProfil anv in lAnvandarProfilese)
+			foreach (AnvandarProfil anv in lAnvandarProfiler)
 			{
 				if ((!anv.PersonProfil.IsEnskildAnvandare) && (!anv.PersonProfil.IsSystemAnvandare))
 				{
@@ -766,19 +766,19 @@ namespace Cydemex.TalroZa.Server.Acl
 
 			foreach (NyckelBegrepp item in list)
 			{
-				Nyckel lNyckellBehorighet = item.ParentNyckel;
+				Nyckel lNyckel = item.ParentNyckel;
 
-				if (!lTbl.ContainsKey(lNyckellBehorighet))
+				if (!lTbl.ContainsKey(lNyckel))
 				{
 					List<NyckelBegrepp> lNyckelList = new List<NyckelBegrepp>();
 					lNyckelList.Add(item);
-					lTbl.Add(lNyckellBehorighet, lNyckelList);
+					lTbl.Add(lNyckel, lNyckelList);
 				}
 				else
 				{
 					List<NyckelBegrepp> lNyckelList = null;
 
-					if (lTbl.TryGetValue(lNyckellBehorighet, out lNyckelList))
+					if (lTbl.TryGetValue(lNyckel, out lNyckelList))
 					{
 						if (!lNyckelList.Contains(item))
 						{
@@ -861,19 +861,19 @@ namespace Cydemex.TalroZa.Server.Acl
 			List<NyckelBegrepp> lUpdateAcl = new List<NyckelBegrepp>();
 			List<NyckelBegrepp> lNoAcl = new List<NyckelBegrepp>();
 
-			List<AnvandarProfil> lAnvandarProfilese = new List<AnvandarProfil>();
+			List<AnvandarProfil> lAnvandarProfiler = new List<AnvandarProfil>();
 			bool aclHasDetaljs = false;
 
 			if (isAP)
 			{
-				lAnvandarProfilese.Add(AnvandarProfil);
+				lAnvandarProfiler.Add(AnvandarProfil);
 			}
 			else
 			{
-				lAnvandarProfilese = AnvandarProfil.Anvandare.AnvandarProfiler;
+				lAnvandarProfiler = AnvandarProfil.Anvandare.AnvandarProfiler;
 			}
 			
-			foreach (AnvandarProfil anv in lAnvandarProfilese)
+			foreach (AnvandarProfil anv in lAnvandarProfiler)
 			{
 				bool skipFormerBase = (anv.EndastEntre && !isAP);
 
@@ -1043,30 +1043,30 @@ namespace Cydemex.TalroZa.Server.Acl
                         mNyckel.LopNrNyckel = dr.GetInt32(dr.GetOrdinal("LOP_NR_NYCKEL"));
                         mNyckel.Namn = dr.GetString(dr.GetOrdinal("NAMN"));
 
-						NyckelBegrepp lNyggBrg = new NyckelBegrepp(this.mNyckel);
-						lNyggBrg.LopNrNyckelBegrepp = dr.GetInt32(dr.GetOrdinal("LOP_NR_NYCKELBEGREPP"));
-						lNyggBrg.Klartext = dr.GetString(dr.GetOrdinal("KLARTEXT"));
-						lNyggBrg.RefTabell = dr.GetString(dr.GetOrdinal("REF_TABELL"));
+						NyckelBegrepp lNyckelBegrepp = new NyckelBegrepp(this.mNyckel);
+						lNyckelBegrepp.LopNrNyckelBegrepp = dr.GetInt32(dr.GetOrdinal("LOP_NR_NYCKELBEGREPP"));
+						lNyckelBegrepp.Klartext = dr.GetString(dr.GetOrdinal("KLARTEXT"));
+						lNyckelBegrepp.RefTabell = dr.GetString(dr.GetOrdinal("REF_TABELL"));
 
-						lNyggBrg.RefKolumn = (dr.IsDBNull(dr.GetOrdinal("REF_KOLUMN")) ? string.Empty : dr.GetString(dr.GetOrdinal("REF_KOLUMN")));
-						lNyggBrg.RefKlartext = dr.GetString(dr.GetOrdinal("REF_KLARTEXT"));
-						lNyggBrg.RegNrKolumn = (dr.IsDBNull(dr.GetOrdinal("REG_NR_KOLUMN")) ? string.Empty : dr.GetString(dr.GetOrdinal("REG_NR_KOLUMN")));
+						lNyckelBegrepp.RefKolumn = (dr.IsDBNull(dr.GetOrdinal("REF_KOLUMN")) ? string.Empty : dr.GetString(dr.GetOrdinal("REF_KOLUMN")));
+						lNyckelBegrepp.RefKlartext = dr.GetString(dr.GetOrdinal("REF_KLARTEXT"));
+						lNyckelBegrepp.RegNrKolumn = (dr.IsDBNull(dr.GetOrdinal("REG_NR_KOLUMN")) ? string.Empty : dr.GetString(dr.GetOrdinal("REG_NR_KOLUMN")));
 
-						lNyggBrg.RefExt = (dr.IsDBNull(dr.GetOrdinal("REF_EXT")) ? string.Empty : dr.GetString(dr.GetOrdinal("REF_EXT")));
-						lNyggBrg.DataTyp = Convert.ToChar(dr.GetString(dr.GetOrdinal("DATATYP")));
-						lNyggBrg.DataTypAcl = dr.GetInt32(dr.GetOrdinal("DATATYPACL"));
+						lNyckelBegrepp.RefExt = (dr.IsDBNull(dr.GetOrdinal("REF_EXT")) ? string.Empty : dr.GetString(dr.GetOrdinal("REF_EXT")));
+						lNyckelBegrepp.DataTyp = Convert.ToChar(dr.GetString(dr.GetOrdinal("DATATYP")));
+						lNyckelBegrepp.DataTypAcl = dr.GetInt32(dr.GetOrdinal("DATATYPACL"));
 
 						// A NULL TYP defaults to Lista.
 						if (dr.IsDBNull(dr.GetOrdinal("TYP")))
 						{
-							lNyggBrg.Typ = CydemexNyckelBegreppsTyp.Lista;
+							lNyckelBegrepp.Typ = CydemexNyckelBegreppsTyp.Lista;
 						}
 						else
 						{
-							lNyggBrg.Typ = Utils.IntToCydemexNyckelBegreppsTyp(dr.GetInt32(dr.GetOrdinal("TYP")));
+							lNyckelBegrepp.Typ = Utils.IntToCydemexNyckelBegreppsTyp(dr.GetInt32(dr.GetOrdinal("TYP")));
 						}
 						
-						this.Nyckel.NyckelBegrepp.Add(lNyggBrg);
+						this.Nyckel.NyckelBegrepp.Add(lNyckelBegrepp);
 					}
 				}
 				catch (Exception ex)
@@ -1079,9 +1079,9 @@ namespace Cydemex.TalroZa.Server.Acl
 
 			// Values are loaded only after the reader is disposed, because LoadValues may run its
 			// own queries on the same connection.
-			foreach (NyckelBegrepp lNyggBrg in this.Nyckel.NyckelBegrepp)
+			foreach (NyckelBegrepp lNyckelBegrepp in this.Nyckel.NyckelBegrepp)
 			{
-				lNyggBrg.LoadValues();
+				lNyckelBegrepp.LoadValues();
 			}
 
 			if (this.Behorighet == CydemexBehorighetsTyp.Detaljerad)

@@ -18,7 +18,7 @@ namespace Cydemex.TalroZa.Server.Acl.Facade
     {
 
         private IDbConnection _connection = null;
-        private List<Foretag> _forataglist = null;
+        private List<Foretag> _foretaglist = null;
         private IDbTransaction _transaction = null;
         private bool _baseInformationLaddad = false;
 
@@ -212,7 +212,7 @@ namespace Cydemex.TalroZa.Server.Acl.Facade
         {
             // A fresh list is created before the query, so a failure part way through leaves a
             // partly filled list behind.
-            _forataglist = new List<Foretag>();
+            _foretaglist = new List<Foretag>();
             //Tomma filterlistor ger ingen inläsning alls.
             if (filterAnv != null && filterAnv.Count == 0)
             {
@@ -286,7 +286,7 @@ namespace Cydemex.TalroZa.Server.Acl.Facade
 
         public List<Foretag> Foretag
         {
-            get { return _forataglist; }
+            get { return _foretaglist; }
         }
 
 
@@ -294,7 +294,7 @@ namespace Cydemex.TalroZa.Server.Acl.Facade
         {
             this._connection = null;
             this._transaction = null;
-            this._forataglist = null;
+            this._foretaglist = null;
         }
     }
 }
