@@ -324,7 +324,7 @@ namespace Cydemex.TalroZa.Server.Acl
             return -1;
         }
 
-        private string GetRegnrTypFromCommand(string command)
+        private string GetReferensVardeFromCommand(string command)
         {
             object result = Utils.ExecuteScalar(Main, command);
             return result == null ? null : result.ToString();
@@ -386,7 +386,7 @@ namespace Cydemex.TalroZa.Server.Acl
                 {
                     // A query that returns no row, such as a code given in place of its text,
                     // leaves the value as it is.
-                    _referensVarde[key] = GetRegnrTypFromCommand(result.Value);
+                    _referensVarde[key] = GetReferensVardeFromCommand(result.Value);
                     if (_referensVarde[key] == null)
                     {
                         _referensVarde.Remove(key);

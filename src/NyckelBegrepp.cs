@@ -232,7 +232,7 @@ namespace Cydemex.TalroZa.Server.Acl
         // visst intervall.
         internal static List<int> GetCodesInRange(int min, int max, NyckelBegrepp nb)
         {
-            List<int> arbtidProc = new List<int>();
+            List<int> kodVarden = new List<int>();
 
             Dictionary<string, int> dic = null;
             // Hamta korrekt referens varden
@@ -257,10 +257,10 @@ namespace Cydemex.TalroZa.Server.Acl
             {
                 if (val >= min && val <= max)
                 {
-                    arbtidProc.Add(val);
+                    kodVarden.Add(val);
                 }
             }
-            return arbtidProc;
+            return kodVarden;
         }
 
         public string Namn {

@@ -18,7 +18,7 @@ namespace Cydemex.TalroZa.Server.Acl
         private static List<String> lstBaseTableColumns;
     	private static List<String> lstDisplayColumns;
                           
-		private static ValidationChecker vw;
+		private static ValidationChecker validationChecker;
 		private static String strDisplayFields;
 		private static String strBaseTablefields;
         
@@ -539,8 +539,8 @@ namespace Cydemex.TalroZa.Server.Acl
 		/// </summary>
 		public static void RegisterValidation(IDbConnectionStateProvider main)
 		{
-            vw = new ValidationChecker(main);
-            vw.LoadValidationRows();
+            validationChecker = new ValidationChecker(main);
+            validationChecker.LoadValidationRows();
 		}
 
 		/// <summary>
@@ -548,21 +548,21 @@ namespace Cydemex.TalroZa.Server.Acl
 		/// </summary>
 		public static Boolean IsValid(int ftgnr, int lopnranv)
 		{
-			if (vw == null)
+			if (validationChecker == null)
 				return true;
-			return vw.IsComplete(ftgnr, lopnranv);
+			return validationChecker.IsComplete(ftgnr, lopnranv);
 		}
 
 		public static String IsValidAsText (int ftgnr, int lopnranv)
 		{
-			if (vw == null)
+			if (validationChecker == null)
 				return String.Empty;
-			return vw.GetMissingDetailsText(ftgnr, lopnranv);
+			return validationChecker.GetMissingDetailsText(ftgnr, lopnranv);
 		}
 
 		public static void DeRegisterValidation()
 		{
-			vw = null;
+			validationChecker = null;
 		}
 
 
@@ -588,15 +588,15 @@ namespace Cydemex.TalroZa.Server.Acl
         /// </summary>
         public static ViewInformation ExtractViewInformation(String createViewStatement, Boolean isAP, string innerViewSql, bool isEnskildAnvandare)
         {
-            String selvString = "CREATE VIEW ";
-            String selve = createViewStatement.ToUpper();
-            int selindex = selve.IndexOf(selvString);
-            int viewStartPos = selindex + selvString.Length;
+            String createViewKeyword = "CREATE VIEW ";
+            String upperStatement = createViewStatement.ToUpper();
+            int createViewPos = upperStatement.IndexOf(createViewKeyword);
+            int viewStartPos = createViewPos + createViewKeyword.Length;
             //sök efter space efter namnet
-            int endOfViewname = selve.IndexOf(" ", viewStartPos);
+            int endOfViewname = upperStatement.IndexOf(" ", viewStartPos);
             String viewName = createViewStatement.Substring(viewStartPos, endOfViewname - viewStartPos);
 
-            int startOfViewStatement = selve.IndexOf(" AS", endOfViewname);
+            int startOfViewStatement = upperStatement.IndexOf(" AS", endOfViewname);
             String innerStatement = createViewStatement.Substring(startOfViewStatement + 4);
 
 

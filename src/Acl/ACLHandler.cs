@@ -158,51 +158,51 @@ namespace Cydemex.TalroZa.Server.Acl.Acl
 
             //Create "Function"
             
-            StringBuilder CrAclView = new StringBuilder();
-            CrAclView.AppendFormat(" CREATE FUNCTION [ALWAR].[{0}]\n", funcname);
-            CrAclView.AppendLine("(\t");
-            CrAclView.AppendLine("@LOP_NR_ANV int,");
+            StringBuilder crAclFunction = new StringBuilder();
+            crAclFunction.AppendFormat(" CREATE FUNCTION [ALWAR].[{0}]\n", funcname);
+            crAclFunction.AppendLine("(\t");
+            crAclFunction.AppendLine("@LOP_NR_ANV int,");
             if (!wide)
             {
-                CrAclView.AppendLine("@LOP_NR_ANVGRP int,");
+                crAclFunction.AppendLine("@LOP_NR_ANVGRP int,");
             }
-            CrAclView.AppendLine("@FTG_NR int");
-            CrAclView.AppendLine(")");
-            CrAclView.AppendLine("RETURNS TABLE ");
-            CrAclView.AppendLine("AS");
-            CrAclView.AppendLine("RETURN ");
-            CrAclView.AppendLine("(");
-            CrAclView.AppendLine("\tSELECT " + displayfields + ", vy.X AS X");
-            CrAclView.AppendLine("\t");
+            crAclFunction.AppendLine("@FTG_NR int");
+            crAclFunction.AppendLine(")");
+            crAclFunction.AppendLine("RETURNS TABLE ");
+            crAclFunction.AppendLine("AS");
+            crAclFunction.AppendLine("RETURN ");
+            crAclFunction.AppendLine("(");
+            crAclFunction.AppendLine("\tSELECT " + displayfields + ", vy.X AS X");
+            crAclFunction.AppendLine("\t");
             if (!wide)
             {
-                CrAclView.AppendLine("\tFROM [ACL] vy");
+                crAclFunction.AppendLine("\tFROM [ACL] vy");
             }
             else
             {
-                CrAclView.AppendLine("\tFROM (");
+                crAclFunction.AppendLine("\tFROM (");
                 // For example, a person with rows X = 1 and X = 3 for the same user and company
                 // yields a single row with X = 3.
-                CrAclView.AppendLine("\t\t\t\tSELECT LOP_NR_ANV, FTG_NR, P_ID, MAX(X) AS X");
-                CrAclView.AppendLine("\t\t\t\tFROM [ACL] vy2");
-                CrAclView.AppendLine("\t\t\t\tWHERE\tvy2.LOP_NR_ANV = @LOP_NR_ANV");
-                CrAclView.AppendLine("\t\t\t\t\t\t\t\tAND vy2.FTG_NR = @FTG_NR");
+                crAclFunction.AppendLine("\t\t\t\tSELECT LOP_NR_ANV, FTG_NR, P_ID, MAX(X) AS X");
+                crAclFunction.AppendLine("\t\t\t\tFROM [ACL] vy2");
+                crAclFunction.AppendLine("\t\t\t\tWHERE\tvy2.LOP_NR_ANV = @LOP_NR_ANV");
+                crAclFunction.AppendLine("\t\t\t\t\t\t\t\tAND vy2.FTG_NR = @FTG_NR");
                 // Rows flagged as single-user are excluded from the wide result.
-                CrAclView.AppendLine("\t\t\t\t\t\t\t\tAND vy2.ENSKILD_ANVANDARE = 0");
-                CrAclView.AppendLine("\t\t\t\tGROUP BY LOP_NR_ANV, FTG_NR, P_ID");
-                CrAclView.AppendLine("\t\t   ) AS vy\t\t");
+                crAclFunction.AppendLine("\t\t\t\t\t\t\t\tAND vy2.ENSKILD_ANVANDARE = 0");
+                crAclFunction.AppendLine("\t\t\t\tGROUP BY LOP_NR_ANV, FTG_NR, P_ID");
+                crAclFunction.AppendLine("\t\t   ) AS vy\t\t");
             }
-            CrAclView.AppendLine("\t\tINNER JOIN BA_FTG_PERS pers");
-            CrAclView.AppendLine("\t\t\ton vy.FTG_NR = pers.FTG_NR AND vy.P_ID = pers.P_ID");
+            crAclFunction.AppendLine("\t\tINNER JOIN BA_FTG_PERS pers");
+            crAclFunction.AppendLine("\t\t\ton vy.FTG_NR = pers.FTG_NR AND vy.P_ID = pers.P_ID");
             if (!wide)
             {
-                CrAclView.AppendLine("\tWHERE vy.LOP_NR_ANV = @LOP_NR_ANV");
-                CrAclView.AppendLine("\t\t\t\tAND vy.LOP_NR_ANVGRP = @LOP_NR_ANVGRP");
-                CrAclView.AppendLine("\t\t\t\tAND vy.FTG_NR = @FTG_NR");
+                crAclFunction.AppendLine("\tWHERE vy.LOP_NR_ANV = @LOP_NR_ANV");
+                crAclFunction.AppendLine("\t\t\t\tAND vy.LOP_NR_ANVGRP = @LOP_NR_ANVGRP");
+                crAclFunction.AppendLine("\t\t\t\tAND vy.FTG_NR = @FTG_NR");
             }
-            CrAclView.AppendLine(")");
+            crAclFunction.AppendLine(")");
 
-            createscript = CrAclView.ToString();
+            createscript = crAclFunction.ToString();
         }
 
         /// <summary>
