@@ -214,16 +214,9 @@ namespace Cydemex.TalroZa.Server.Acl.Acl
             string createsql;
             DbConnectionStateholder dbStateHolder = GetConnectionStateHolder();
 
-            try
-            {
-                CreateAclFunctionSql("fniGetAcl", false, out dropsql, out createsql);
-                AclDbHelper.ExecuteSql(dropsql, dbStateHolder);
-                AclDbHelper.ExecuteSql(createsql, dbStateHolder);
-            }
-            catch (Exception ex)
-            {
-                throw ex;
-            }
+            CreateAclFunctionSql("fniGetAcl", false, out dropsql, out createsql);
+            AclDbHelper.ExecuteSql(dropsql, dbStateHolder);
+            AclDbHelper.ExecuteSql(createsql, dbStateHolder);
             // Then create the "wide" version which checks for best permissions
             // This funcktion is "wider".
             CreateAclFunctionSql("fniGetAclWide", true, out dropsql, out createsql);
